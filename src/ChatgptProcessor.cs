@@ -80,6 +80,10 @@ namespace BelveTia
             // Applies to the whole request. A slow batch throws TaskCanceledException, which the
             // outer catch turns into an "Error:" entry.
             httpClient.Timeout = TimeSpan.FromSeconds(15);
+            // The generated formatters of the response types come first; everything else, such as
+            // the anonymous request body, falls through to the standard resolver.
+            MessagePackSerializer.DefaultOptions = MessagePackSerializerOptions.Standard.WithResolver(
+                MessagePack.Resolvers.CompositeResolver.Create(GeneratedMessagePackResolver.Instance, MessagePack.Resolvers.StandardResolver.Instance));
         }
 
         /// <summary>

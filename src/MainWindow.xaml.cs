@@ -40,7 +40,7 @@ namespace BelveTia
         {
             InitializeComponent();
             // Initialize PlanTier (default to Free for now)
-            Norvaza.Models.UserData.PlanTier = 0; // 0=Free, 1=Pro
+            UserData.PlanTier = 0; // 0=Free, 1=Pro
             _iconFilePath = PathHelper.GetNorvazaResourcePath("norvaza_dark.ico");
             this.Icon = new System.Windows.Media.Imaging.BitmapImage(new Uri(_iconFilePath, UriKind.Absolute));
 
@@ -51,6 +51,8 @@ namespace BelveTia
             // Ensure Home tab (index 0) selected by default
             try { MainTabs.SelectedIndex = 0; } catch { }
             this.UpdateGenerateButtonEnabled();
+            UserData.CategoriesCompletionChanged += this.UpdateGenerateButtonEnabled;
+            this.Closed += (s, e) => UserData.CategoriesCompletionChanged -= this.UpdateGenerateButtonEnabled;
             try { this.InitializeTopBarLabels(); } catch {}
             // Always check auth state on launch
             this.Loaded += MainWindow_Loaded;
@@ -139,9 +141,9 @@ namespace BelveTia
                 // PlanBadgeText reflects actual plan state
                 if (this.FindName("PlanBadgeText") is TextBlock planTb)
                 {
-                    planTb.Text = Norvaza.Models.UserData.PlanLabel;
+                    planTb.Text = UserData.PlanLabel;
                     // Only 1 counts as Pro here. Any other tier gets the Free badge colours.
-                    bool isPro = Norvaza.Models.UserData.PlanTier == 1; // 1=Pro
+                    bool isPro = UserData.PlanTier == 1; // 1=Pro
 
                     // Update badge background based on plan
                     var tp = new System.Windows.Media.SolidColorBrush(Color.FromRgb(203, 213, 225));
@@ -417,16 +419,16 @@ namespace BelveTia
         }
 
         //Handler for Log Out button click. Signs out, deletes auth token and displays Sign In view
-        private void LogoutButton_Click(object sender, RoutedEventArgs e)
+        internal void LogoutButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
                 try { DataSaver.ClearAuth(); } catch { }
-                Norvaza.Models.UserData.IsLoggedIn = false;
-                Norvaza.Models.RequestHandler.SignedIn = false;
+                UserData.IsLoggedIn = false;
+                RequestHandler.SignedIn = false;
                 // Sign-out clears the auth state in memory after DataSaver.ClearAuth. A failure in
                 // ClearAuth is swallowed and does not stop the rest of the sign-out.
-                Norvaza.Models.RequestHandler.AuthToken = string.Empty;
+                RequestHandler.AuthToken = string.Empty;
                 Application.UpdateLogoutButtonState();
                 ShowSignIn();
             }
@@ -531,7 +533,7 @@ namespace BelveTia
         }
 
         // Update Generate button enabled state and opacity based on schedule fill
-        private void UpdateGenerateButtonEnabled()
+        internal void UpdateGenerateButtonEnabled()
         {
             try
             {

@@ -670,7 +670,7 @@ namespace BelveTia
                     return defaultMaterials["PrimaryStructure"];
                 }
             }
-            else if (element.Category.Name == "Floors" || element.Category.Name == "Roof")
+            else if (element.Category.Name == "Floors" || element.Category.Name == "Roofs")
             {
                 // e.g. "Concrete Floors and Roofs"
                 return defaultMaterials["FloorsAndRoofs"];

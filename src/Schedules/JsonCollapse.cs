@@ -757,8 +757,8 @@ namespace BelveTia.Schedules
 
         /// <summary>
         /// For Walls, Roofs and Floors, this attaches assembly LineItems by normalised Family and
-        /// Type. It then computes area, height and perimeter for each instance, sums them per room
-        /// and type, and renames ItemType to AssemblyType.
+        /// Type. It then computes area, height and perimeter for each instance, sums area and
+        /// perimeter and averages height per room and type, and renames ItemType to AssemblyType.
         /// </summary>
         public static void ReformatAssemblies(string jsonPath)
         {
@@ -889,6 +889,7 @@ namespace BelveTia.Schedules
                             {
                                 double totalArea = 0, totalPerimeter = 0, totalHeight = 0;
                                 bool hasHeight = false;
+                                int heightCount = 0;
 
                                 foreach (JObject inst in group)
                                 {
@@ -897,8 +898,9 @@ namespace BelveTia.Schedules
                                     if (inst["H"] != null)
                                     {
                                         hasHeight = true;
-                                        // The heights of grouped walls are summed rather than
-                                        // averaged. Example: two 10 ft walls give H = 20.
+                                        // The heights of grouped walls are averaged below.
+                                        // Example: two 10 ft walls give H = 10.
+                                        heightCount++;
                                         totalHeight += inst["H"]?.ToObject<double>() ?? 0;
                                     }
                                 }
@@ -913,7 +915,7 @@ namespace BelveTia.Schedules
 
                                 if (hasHeight)
                                 {
-                                    newInst["H"] = Math.Round(totalHeight, 2);
+                                    newInst["H"] = Math.Round(totalHeight / heightCount, 2);
                                 }
 
                                 newInstances.Add(newInst);

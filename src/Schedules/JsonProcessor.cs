@@ -13,7 +13,7 @@ namespace BelveTia.Schedules
     {
         /// <summary>
         /// Rewrites the exported element list in place, replacing the flat array under the
-        /// file-name key with RoomInfo, TypeInfo and InstanceInfo arrays. Running it twice on the
+        /// file-name key with RoomInfo, ItemType and Instances arrays. Running it twice on the
         /// same file fails, because the key then holds an object, not an array.
         /// </summary>
         public static void ProcessElementsJson(string filePath)
@@ -120,8 +120,8 @@ namespace BelveTia.Schedules
                 { jsonKey, new
                 {
                     RoomInfo    = RoomInfos,
-                    TypeInfo    = TypesInfos,
-                    InstanceInfo = InstancesInfos
+                    ItemType    = TypesInfos,
+                    Instances   = InstancesInfos
                 }
                 }
             };

@@ -68,9 +68,8 @@ namespace BelveTia.Utilities
             int i = 1;
             foreach (var view in views)
             {
-                // SheetId in the metadata is the view's position in the input list, counted over
-                // every view including non-printable ones. It can differ from the PDF number
-                // below, which counts only successful exports.
+                // SheetId in the metadata is the view's position among the printable views, the
+                // number that the export below gives its PDF file.
                 string name = i.ToString();
 
                 // Reflection lets any Element subtype through. If the type has no CanBePrinted
@@ -131,13 +130,12 @@ namespace BelveTia.Utilities
                     {
                         Console.WriteLine("Error exporting view: " + ex2.Message);
                     }
+                    i++;
                 } else
                 {
                     var viewName = (string)view.GetType().GetProperty("Name")?.GetValue(view, null);
                     nonPrintable.Add(viewName);
                 }
-                
-                i++;
             }
 
 

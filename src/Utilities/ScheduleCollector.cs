@@ -5,15 +5,10 @@ using Autodesk.Revit.UI;
 using System;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.DB.Plumbing;
-using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.Mechanical;
 using System.Windows.Interop;
 using Autodesk.Revit.Attributes;
 using System.Linq.Expressions;
-using Autodesk.Revit.DB.Structure;
 using System.Windows;
-using Autodesk.Revit.DB.ExtensibleStorage;
 
 namespace BelveTia.Utilities
 {
@@ -28,7 +23,7 @@ namespace BelveTia.Utilities
             
 
             List<ViewSchedule> schedules = new();
-            foreach (BuiltInCategory element in BelveTia.Utilities.UserData.Categories)
+            foreach (BuiltInCategory element in UserData.Categories)
             {
                 schedules.Add(ScheduleCollector.CreateSchedule(doc, element));
             }
@@ -96,7 +91,13 @@ namespace BelveTia.Utilities
                     new ElementId(BuiltInParameter.DOOR_FRAME_MATERIAL), // Frame material
                     new ElementId(BuiltInParameter.DOOR_NUMBER), // Mark
                     new ElementId(BuiltInParameter.ROOM_NAME), // Host
-                    new ElementId(BuiltInParameter.ROOM_NUMBER) // Host Number
+                    new ElementId(BuiltInParameter.ROOM_NUMBER), // Host Number
+                    new ElementId(BuiltInParameter.LEVEL_PARAM), // Level
+                    new ElementId(BuiltInParameter.WALL_BASE_CONSTRAINT), // Base Constraint, read as Level
+                    new ElementId(BuiltInParameter.IFC_GUID), // IfcGUID
+                    new ElementId(BuiltInParameter.IFC_TYPE_GUID), // Type IfcGUID
+                    new ElementId(BuiltInParameter.HOST_AREA_COMPUTED), // Area
+                    new ElementId(BuiltInParameter.CURVE_ELEM_LENGTH) // Length
 
                     }; // List<ElementId>
                     if (builtInCategory == BuiltInCategory.OST_Rooms)
@@ -104,6 +105,8 @@ namespace BelveTia.Utilities
                         elementIds.Add(new ElementId(BuiltInParameter.KEYNOTE_PARAM));
                         elementIds.Add(new ElementId(BuiltInParameter.DOOR_OPERATION_TYPE));
                         elementIds.Add(new ElementId(BuiltInParameter.DOOR_THRESHOLD_HEIGHT));
+                        elementIds.Add(new ElementId(BuiltInParameter.ROOM_LEVEL_ID)); // Level
+                        elementIds.Add(new ElementId(BuiltInParameter.ROOM_AREA)); // Area
                     }
                     
                     foreach (ElementId element in elementIds)

@@ -3,8 +3,6 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using BelveTia.Api;
-using BelveTia.MEPbox;
 using BelveTia.Models;
 using System;
 using System.Collections;
@@ -224,7 +222,7 @@ namespace BelveTia.Utilities
             }
 
             // Serialize modified rooms list
-            string modifiedJson = JsonConvert.SerializeObject(new { Rooms = analyzedRooms }, Newtonsoft.Json.Formatting.Indented);
+            string modifiedJson = JsonConvert.SerializeObject(new { RoomType = analyzedRooms }, Newtonsoft.Json.Formatting.Indented);
 
             // Write the analyzed rooms to the output file
             File.WriteAllText(outputFilePath, modifiedJson);
@@ -455,16 +453,16 @@ namespace BelveTia.Utilities
                 JArray scheduleArray = new JArray();
                 int num = 0;
                 bool isA = false;
+                int count = 0;
                 for (int i = emptyLine; i < lines.Length; i++)
                 {
-                    int count = 0;
                     var splitByTab = lines[i].Split('\t').Select(item => item.Trim('"')).ToList();
                     if (CheckArray(splitByTab))
                     {
                         continue;
                     }
-                    // count is reset for each row, so every row gets groupParam[0], the first
-                    // group label, and not the label of its own group.
+                    // count runs over the data rows, which ContainsGroup labelled in the same order,
+                    // so each row gets the label of its own group.
                     if (group) splitByTab.Add(groupParam[count]);
                     count++;
                     if (i == lines.Length - 1 && splitByTab[0].IndexOf("Grand total", StringComparison.OrdinalIgnoreCase) >= 0)

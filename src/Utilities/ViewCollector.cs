@@ -79,7 +79,7 @@ namespace BelveTia.Utilities
 
             listofAllViews.AddRange(allSheets.Select(v => v.GetType().Name));
 
-            return allViews.ToList();
+            return allSheets.ToList();
         }
 
         /// <summary>

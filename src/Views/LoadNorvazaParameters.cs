@@ -8,8 +8,6 @@ using Newtonsoft.Json;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Attributes;
-using Autodesk.Revit.Exceptions;
-using Autodesk.Revit.UI.Selection;
 using System.Collections.ObjectModel;
 
 namespace BelveTia.Views

@@ -17,6 +17,7 @@ namespace BelveTia.Views
         public ProjectSettingsView()
         {
             InitializeComponent();
+            DataContext = new ProjectSettingsViewModel();
             this.Loaded += ProjectSettingsView_Loaded;
             // Runs in the constructor, after InitializeComponent, so the named combo boxes already
             // exist and get their lists before the view is shown.

@@ -5,11 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Timers;
 using Newtonsoft.Json;
-using BelveTia.Endpoints.Handlers;
-using BelveTia.Models.Payloads;
-using BelveTia.Views.Wizard.Steps;
-using BelveTia.Lib.Config;
-using BelveTia.Lib.Auth;
 using BelveTia.ViewModels;
 
 namespace BelveTia.Views
@@ -19,6 +14,7 @@ namespace BelveTia.Views
         public QuickEstimateView()
         {
             InitializeComponent();
+            DataContext = new QuickEstimateViewModel();
         }
 
         public void Start()
@@ -71,7 +67,29 @@ namespace BelveTia.Views
         }
         
 
-        private static string GuessExtension(string? contentType)
+        /// <summary>
+        /// Undoes Start's lock when the estimate ends; the Generate button then follows its
+        /// categories again.
+        /// </summary>
+        internal void Unlock()
+        {
+            MainWindow? mw = System.Windows.Application.Current?.MainWindow as MainWindow;
+            if (mw == null) return;
+            foreach (UIElement control in new UIElement[] { mw.MainTabs, mw.TopBackButton, mw.GenerateEstimateButtonTop, mw.SettingsButtonTop })
+            {
+                control.IsEnabled = true;
+                control.IsHitTestVisible = true;
+                control.Opacity = 1.0;
+            }
+            mw.UpdateGenerateButtonEnabled();
+        }
+
+        private void ViewEstimateButton_Click(object sender, RoutedEventArgs e)
+        {
+            (DataContext as QuickEstimateViewModel)?.SaveEstimate();
+        }
+
+        internal static string GuessExtension(string? contentType)
         {
             if (string.IsNullOrWhiteSpace(contentType)) return ".bin";
             contentType = contentType.ToLowerInvariant();
@@ -86,7 +104,7 @@ namespace BelveTia.Views
             return ".bin";
         }
 
-        private static string BuildFilter(string? contentType, string defaultExt)
+        internal static string BuildFilter(string? contentType, string defaultExt)
         {
             string allFiles = "All Files|*.*";
             if (string.IsNullOrWhiteSpace(contentType)) return allFiles;
