@@ -150,7 +150,7 @@ namespace BelveTia.ViewModels
                     {
                         SharedParamIndex = i,
                         AssemblyIndex = j,
-                        Payload = new ReceiveMatchItem { Category = item.Category, FamilyName = item.FamilyName, TypeName = item.TypeName, Material = components[j].Material, Function = components[j].Function },
+                        Payload = new ReceiveMatchItem { Category = item.Category, Material = components[j].Material, Function = components[j].Function },
                     });
                 }
             }

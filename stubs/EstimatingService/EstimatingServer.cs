@@ -172,17 +172,21 @@ namespace EstimatingService
         private static HashSet<string> Words(string text) =>
             new HashSet<string>(Regex.Split((text ?? "").ToLowerInvariant(), "[^a-z0-9]+").Where(w => w.Length > 1));
 
-        /// <summary>The catalogue item sharing most words with the text, with a confidence of 0 to 10; null when none shares a word.</summary>
+        /// <summary>
+        /// The catalogue item whose words overlap the text's most (shared words over all words of
+        /// both), with that overlap as a confidence of 0 to 10; null when none shares a word.
+        /// </summary>
         private (JObject Item, double Confidence) BestMatch(string text)
         {
             var words = Words(text);
             lock (_lock)
             {
                 var best = _catalogue
-                    .Select(item => (Item: item, Shared: Words(item["Name"] + " " + item["Keywords"]).Intersect(words).Count()))
-                    .OrderByDescending(x => x.Shared).FirstOrDefault();
-                if (best.Item == null || best.Shared == 0) return (null, 0);
-                return (best.Item, Math.Round(10.0 * best.Shared / words.Count, 1));
+                    .Select(item => (Item: item, Words: Words(item["Name"] + " " + item["Keywords"])))
+                    .Select(x => (x.Item, Overlap: (double)x.Words.Intersect(words).Count() / x.Words.Union(words).Count()))
+                    .OrderByDescending(x => x.Overlap).FirstOrDefault();
+                if (best.Item == null || best.Overlap == 0) return (null, 0);
+                return (best.Item, Math.Round(10.0 * best.Overlap, 1));
             }
         }
 

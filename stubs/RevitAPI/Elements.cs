@@ -68,6 +68,19 @@ namespace Autodesk.Revit.DB
             p.Value = value;
             return p;
         }
+
+        /// <summary>Stand-in only: sets a family parameter by name, adding it on first use.</summary>
+        public Parameter Set(string name, object value)
+        {
+            var p = LookupParameter(name);
+            if (p == null)
+            {
+                p = new Parameter(this, name, Document?.NewId() ?? ElementId.InvalidElementId, Parameter.StorageOf(value), false, Guid.Empty);
+                OwnParameters.Add(p);
+            }
+            p.Value = value;
+            return p;
+        }
     }
 
     public class ElementType : Element

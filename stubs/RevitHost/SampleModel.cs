@@ -36,8 +36,9 @@ namespace RevitHost
 
             var floorType = doc.Add(new FloorType { FamilyName = "Floor", Name = "Concrete Slab 6in", Category = Cat(BuiltInCategory.OST_Floors) });
             floorType.SetCompoundStructure(CompoundStructure.CreateSimpleCompoundStructure(new[] { new CompoundStructureLayer(0.5, MaterialFunctionAssignment.Structure, concrete) }));
-            doc.Add(new Floor { TypeId = floorType.Id, Level = level, Category = Cat(BuiltInCategory.OST_Floors) })
-                .Set(BuiltInParameter.HOST_AREA_COMPUTED, 225.0);
+            var floor = doc.Add(new Floor { TypeId = floorType.Id, Level = level, Category = Cat(BuiltInCategory.OST_Floors) });
+            floor.Set(BuiltInParameter.HOST_AREA_COMPUTED, 225.0);
+            floor.Set(BuiltInParameter.HOST_VOLUME_COMPUTED, 112.5);
 
             var room = doc.Add(new Room { Level = level, Category = Cat(BuiltInCategory.OST_Rooms) });
             room.Number = "101";
