@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using BelveTia;
 using BelveTia.AssemblyItem;
+using BelveTia.Models;
 using BelveTia.Schedules;
 using BelveTia.Services;
 using BelveTia.ViewModels;
@@ -17,6 +19,12 @@ namespace BelveTia.Tests
 {
     public class CategoriesTests
     {
+        private sealed class Recorder : IProgress<(int statusCode, int debugInfo)>
+        {
+            public List<(int, int)> Reports { get; } = new List<(int, int)>();
+            public void Report((int statusCode, int debugInfo) value) => Reports.Add(value);
+        }
+
         [Fact]
         public async Task MatchAsync_PairsResultsBackByIndex_AndNormalisesMasterFormat()
         {
@@ -28,15 +36,20 @@ namespace BelveTia.Tests
                 new LineItemMatchService.MatchRequestItem { SharedParamIndex = 5, Payload = new ReceiveMatchItem { FamilyName = "xyzzy" } },
                 new LineItemMatchService.MatchRequestItem { SharedParamIndex = 6, AssemblyIndex = 1, Payload = new ReceiveMatchItem { Material = "Gypsum Wall Board" } },
             };
-            var progress = new System.Collections.Generic.List<(int, int)>();
+            var progress = new Recorder();
 
-            var results = await new LineItemMatchService().MatchAsync("10001", items, new Progress<(int, int)>(progress.Add));
+            var results = await new LineItemMatchService().MatchAsync("10001", items, progress);
 
             Assert.Equal(new[] { 4, 6 }, results.Select(r => r.SharedParamIndex));
             Assert.Equal(new int?[] { null, 1 }, results.Select(r => r.AssemblyIndex));
             Assert.Equal(new[] { "LI-081400", "LI-092900" }, results.Select(r => r.LineItem));
             Assert.Equal(new[] { "08 14 00", "09 29 00" }, results.Select(r => r.MasterFormat));
             Assert.All(results, r => Assert.InRange(r.Confidence.Value, 0.1, 10));
+            Assert.Equal(new[] { (1, 0), (2, 3) }, progress.Reports);
+
+            // A request still running when the time is up is given up with an exception.
+            string requestId = await new RequestMatchClient().SubmitRequestAsync(new ReceiveMatchConfig(), new List<ReceiveMatchItem>());
+            await Assert.ThrowsAsync<TimeoutException>(() => new StatusCheckClient().WaitForCompletionAsync(requestId, null, TimeSpan.FromMilliseconds(10), TimeSpan.Zero));
 
             // An empty list sends nothing: with the service unreachable it still answers.
             Environment.SetEnvironmentVariable("NORVAZA_SERVICE_URL", "http://127.0.0.1:9");
