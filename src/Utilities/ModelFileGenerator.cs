@@ -20,7 +20,8 @@ namespace BelveTia.Utilities
     /// </summary>
     public class ModelFileGenerator : IExternalEventHandler
     {
-        private static readonly BuiltInCategory[] AssemblyCategories = { BuiltInCategory.OST_Walls, BuiltInCategory.OST_Floors, BuiltInCategory.OST_Roofs };
+        /// <summary>The categories whose types are layered assemblies.</summary>
+        internal static readonly BuiltInCategory[] AssemblyCategories = { BuiltInCategory.OST_Walls, BuiltInCategory.OST_Floors, BuiltInCategory.OST_Roofs };
 
         public List<BuiltInCategory> Categories { get; set; } = new List<BuiltInCategory>();
         /// <summary>Sheets and views to export as PDFs; none when null.</summary>

@@ -27,7 +27,7 @@ namespace BelveTia.ViewModels
     public class SharedParamViewModel : ViewModelBase
     {
         public static readonly List<string> SharedParamNames = new List<string> { "MasterFormat", "LineItem", "LineItemName", "Description" };
-        private static readonly BuiltInCategory[] AssemblyCategories = { BuiltInCategory.OST_Walls, BuiltInCategory.OST_Floors, BuiltInCategory.OST_Roofs };
+        private static readonly BuiltInCategory[] AssemblyCategories = ModelFileGenerator.AssemblyCategories;
 
         private readonly Norvaza2RevitHandler _handler = new Norvaza2RevitHandler();
         private readonly ExternalEvent _event;

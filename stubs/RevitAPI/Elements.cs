@@ -128,10 +128,7 @@ namespace Autodesk.Revit.DB
 
     public class Material : Element { }
 
-    public class Level : Element
-    {
-        public double Elevation { get; set; }
-    }
+    public class Level : Element { }
 
     public class ProjectInfo : Element { }
 

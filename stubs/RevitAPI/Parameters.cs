@@ -126,9 +126,8 @@ namespace Autodesk.Revit.DB
 
     public class ExternalDefinition : Definition
     {
-        internal ExternalDefinition(string name, Guid guid, string dataType) : base(name) { GUID = guid; DataType = dataType; }
+        internal ExternalDefinition(string name, Guid guid) : base(name) { GUID = guid; }
         public Guid GUID { get; }
-        internal string DataType { get; }
     }
 
     /// <summary>A shared parameter file: tab-separated GROUP and PARAM records, as Revit writes it.</summary>
@@ -143,12 +142,10 @@ namespace Autodesk.Revit.DB
                 if (cells[0] == "GROUP" && cells.Length >= 3)
                     groups[cells[1]] = Groups.Add(cells[2]);
                 else if (cells[0] == "PARAM" && cells.Length >= 6 && groups.TryGetValue(cells[5], out var group))
-                    group.Definitions.Add(new ExternalDefinition(cells[2], Guid.Parse(cells[1]), cells[3]));
+                    group.Definitions.Add(new ExternalDefinition(cells[2], Guid.Parse(cells[1])));
             }
-            Filename = path;
         }
 
-        public string Filename { get; }
         public DefinitionGroups Groups { get; } = new DefinitionGroups();
     }
 

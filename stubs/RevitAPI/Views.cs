@@ -31,7 +31,6 @@ namespace Autodesk.Revit.DB
     public class Viewport : Element
     {
         public ElementId ViewId { get; set; }
-        public ElementId SheetId => OwnerViewId;
     }
 
     public class ViewSet
