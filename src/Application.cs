@@ -14,8 +14,10 @@ namespace BelveTia
         private static PushButton _logoutButton;
         private static PushButton _quickEstimateButton;
 
-        /// <summary>The one modeless window, while it is open. Only OpenWindow and ShowSignInInOpenWindow touch it, so the rest runs where WPF cannot load.</summary>
+        /// <summary>The one modeless window, while it is open. Only OpenWindow, CloseWindow and ShowSignInInOpenWindow touch it, so the rest runs where WPF cannot load.</summary>
         private static MainWindow _window;
+        /// <summary>The model whose project the open window holds.</summary>
+        private static Autodesk.Revit.DB.Document _windowDoc;
 
         public Result OnStartup(UIControlledApplication application)
         {
@@ -39,13 +41,19 @@ namespace BelveTia
             if (_quickEstimateButton != null) _quickEstimateButton.Enabled = UserData.IsLoggedIn;
         }
 
-        /// <summary>Takes the active document as the current one and shows the window, reusing an open one.</summary>
+        /// <summary>
+        /// Takes the active document as the current one and shows the window, reusing one open for
+        /// the same model. A window open for another model is closed first; when its guards keep it
+        /// open, its model stays the current one.
+        /// </summary>
         internal static Result ShowWindow(ExternalCommandData commandData, ref string message, bool startEstimate = false)
         {
-            UserData.Current_doc = commandData.Application.ActiveUIDocument.Document;
-            DataSaver.SetProjectName(UserData.Current_doc);
+            var doc = commandData.Application.ActiveUIDocument.Document;
             try
             {
+                if (_windowDoc != null && _windowDoc != doc && !CloseWindow()) return Result.Cancelled;
+                UserData.Current_doc = doc;
+                DataSaver.SetProjectName(doc);
                 OpenWindow(startEstimate);
                 return Result.Succeeded;
             }
@@ -61,11 +69,18 @@ namespace BelveTia
             if (_window == null)
             {
                 _window = new MainWindow();
-                _window.Closed += (s, e) => _window = null;
+                _window.Closed += (s, e) => { _window = null; _windowDoc = null; };
+                _windowDoc = UserData.Current_doc;
                 _window.Show();
             }
             _window.Activate();
             if (startEstimate) _window.StartEstimateGeneration();
+        }
+
+        private static bool CloseWindow()
+        {
+            _window.Close();
+            return _window == null;
         }
 
         internal static void ShowSignInInOpenWindow() => _window?.LogoutButton_Click(null, null);

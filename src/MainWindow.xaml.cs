@@ -29,6 +29,8 @@ namespace BelveTia
         /// </summary>
         private UIElement? _tabControlContent;
         private ViewModels.SignInViewModel? _currentSignInViewModel;
+        /// <summary>Set when Quick Estimate is asked for before the tabs show.</summary>
+        private bool _startEstimateWhenTabsShown;
 
         public string IconFilePath
         {
@@ -39,8 +41,8 @@ namespace BelveTia
         public MainWindow()
         {
             InitializeComponent();
-            // Initialize PlanTier (default to Free for now)
-            UserData.PlanTier = 0; // 0=Free, 1=Pro
+            // Initialize PlanTier (default to Free for now); a signed-in user's plan stays
+            if (!RequestHandler.SignedIn) UserData.PlanTier = 0; // 0=Free, 1=Pro
             _iconFilePath = PathHelper.GetNorvazaResourcePath("norvaza_dark.ico");
             this.Icon = new System.Windows.Media.Imaging.BitmapImage(new Uri(_iconFilePath, UriKind.Absolute));
 
@@ -131,8 +133,6 @@ namespace BelveTia
                 {
                     userNameTb.Text = string.IsNullOrWhiteSpace(UserData.Username) ? "Anonymous" : UserData.Username;
                 }
-                // Nothing named ProjectNameText is declared in MainWindow.xaml, so FindName
-                // returns null and this label is skipped.
                 if (this.FindName("ProjectNameText") is TextBlock projNameTb)
                 {
                     projNameTb.Text = string.IsNullOrWhiteSpace(UserData.Current_project_name) ? "No project" : UserData.Current_project_name;
@@ -156,8 +156,7 @@ namespace BelveTia
                             // Pro plan: Primary color gradient, white text
                             try
                             {
-                                // FindResource throws when the key is missing. The catch falls
-                                // back to the Free grey background but keeps the white Pro text.
+                                // PrimaryGradientBrush is defined in MainWindow.xaml's resources.
                                 badgeBorder.Background = (System.Windows.Media.Brush)this.FindResource("PrimaryGradientBrush");
                             }
                             catch
@@ -348,6 +347,7 @@ namespace BelveTia
             };
 
             _tabControlContent.BeginAnimation(OpacityProperty, fadeInAnimation);
+            if (_startEstimateWhenTabsShown) this.StartEstimateGeneration();
         }
 
         private void ShowCreateProject()
@@ -482,6 +482,14 @@ namespace BelveTia
 
         public void StartEstimateGeneration()
         {
+            // Until the start-up (or sign-in, or project creation) shows the tabs, the estimate
+            // waits for ShowMainTabs.
+            if (!IsLoaded || !MainContentHost.Children.Contains(_tabControlContent))
+            {
+                _startEstimateWhenTabsShown = true;
+                return;
+            }
+            _startEstimateWhenTabsShown = false;
             try
             {
                 Console.WriteLine("[MainWindow] StartEstimateGeneration invoked.");

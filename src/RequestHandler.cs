@@ -68,6 +68,7 @@ namespace BelveTia
             UserData.Username = session["Username"]?.ToString();
             UserData.PlanTier = session["PlanTier"]?.ToObject<int>() ?? 0;
             UserData.IsLoggedIn = true;
+            Application.UpdateLogoutButtonState();
             DataSaver.SaveJson(AuthToken, UserData.Username);
         }
 

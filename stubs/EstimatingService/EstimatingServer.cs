@@ -243,11 +243,14 @@ namespace EstimatingService
         }
 
         /// <summary>
-        /// Per line item, the counts of the instances whose type (or assembly layer) carries it,
-        /// times the catalogue's unit cost, as CSV. Line items the catalogue lacks are left out.
+        /// Per line item, the counts of the instances whose type (or assembly layer) carries it and
+        /// whose Unit is the line item's catalogue unit, times the catalogue's unit cost, as CSV.
+        /// Line items the catalogue lacks are left out.
         /// </summary>
         private (int, byte[], string) Estimate(string modelJson)
         {
+            Dictionary<string, JObject> catalogue;
+            lock (_lock) catalogue = _catalogue.GroupBy(c => (string)c["LineItem"]).ToDictionary(g => g.Key, g => g.First());
             var lineItemOfType = new Dictionary<string, string>();
             var quantities = new SortedDictionary<string, double>();
             var sections = JArray.Parse(modelJson).OfType<JObject>().SelectMany(o => o.Properties()).Select(p => p.Value).OfType<JObject>().ToList();
@@ -258,15 +261,15 @@ namespace EstimatingService
                             lineItemOfType[(string)entry["TypeID"]] = (string)entry["LineItem"];
             foreach (var section in sections)
                 foreach (JObject instance in section["Instances"] as JArray ?? new JArray())
-                    if (lineItemOfType.TryGetValue((string)instance["TypeID"] ?? "", out string lineItem))
+                    if (lineItemOfType.TryGetValue((string)instance["TypeID"] ?? "", out string lineItem)
+                        && catalogue.TryGetValue(lineItem, out JObject item)
+                        && UnitAliases.GetValueOrDefault((string)instance["Unit"] ?? "", (string)instance["Unit"]) == (string)item["Unit"])
                         quantities[lineItem] = quantities.GetValueOrDefault(lineItem) + ((double?)instance["Count"] ?? 0);
 
             var csv = new StringBuilder("LineItem,Name,Unit,Quantity,UnitCost,Cost\n");
             foreach (var (lineItem, quantity) in quantities)
             {
-                JObject item;
-                lock (_lock) item = _catalogue.FirstOrDefault(c => (string)c["LineItem"] == lineItem);
-                if (item == null) continue;
+                JObject item = catalogue[lineItem];
                 double unitCost = (double)item["UnitCost"];
                 csv.AppendLine(string.Join(",", lineItem, $"\"{item["Name"]}\"", item["Unit"],
                     quantity.ToString("0.##", CultureInfo.InvariantCulture), unitCost.ToString("0.00", CultureInfo.InvariantCulture),

@@ -23,11 +23,11 @@ namespace BelveTia.Tests
             Assert.Equal("text/csv", vm.EstimateContentType);
             var lines = Encoding.UTF8.GetString(vm.EstimateContent).Trim().Split('\n');
             Assert.Equal("LineItem,Name,Unit,Quantity,UnitCost,Cost", lines[0]);
-            // Three doors; the two wall layers of gypsum board (2 x 225 SF) and the stud layer with
-            // the wall type itself (225 SF + 2 walls).
+            // Three doors; the two wall layers of gypsum board (2 x 225 SF) and the stud layer
+            // (225 SF), to which the wall type's own EACH count of 2 walls is not added.
             Assert.Equal(new[]
             {
-                "LI-061100,\"Wood stud wall framing\",SQFT,227,4.85,1100.95",
+                "LI-061100,\"Wood stud wall framing\",SQFT,225,4.85,1091.25",
                 "LI-081400,\"Interior wood door\",EACH,3,420.00,1260.00",
                 "LI-092900,\"Gypsum board\",SQFT,450,2.35,1057.50",
             }, lines.Skip(1));

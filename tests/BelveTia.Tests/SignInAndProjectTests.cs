@@ -93,9 +93,13 @@ namespace BelveTia.Tests
             RequestHandler.SignedIn = false;
             RequestHandler.AuthToken = "";
             UserData.IsLoggedIn = false;
+            var ribbon = new UIControlledApplication();
+            new Application().OnStartup(ribbon);
 
             Assert.True(await RequestHandler.QuickSignIn());
             Assert.True(UserData.IsLoggedIn);
+            // The ribbon's Quick Estimate and Log out follow the quiet sign-in too.
+            Assert.All(ribbon.Panels.Single().Items.Cast<PushButton>(), b => Assert.True(b.Enabled));
             Assert.Equal(TestEnvironment.User, UserData.Username);
 
             string message = "";
