@@ -51,7 +51,7 @@ namespace BelveTia
             var doc = commandData.Application.ActiveUIDocument.Document;
             try
             {
-                if (_windowDoc != null && _windowDoc != doc && !CloseWindow()) return Result.Cancelled;
+                if (_windowDoc != null && !_windowDoc.Equals(doc) && !CloseWindow()) return Result.Cancelled;
                 UserData.Current_doc = doc;
                 DataSaver.SetProjectName(doc);
                 OpenWindow(startEstimate);
