@@ -273,34 +273,38 @@ namespace BelveTia
 
                         // Try multiple deserialization approaches
                         string responseMessage = null;
+                        // The answers of the standard shape, one per prompt, kept apart.
+                        List<string> messages = null;
 
                         // Each fallback runs only when the previous shape fails to deserialize. A
                         // ChatGptResponse that parses but has no messages leaves responseMessage
-                        // null and does not try the other shapes.
+                        // null and does not try the other shapes. The shape with a string data
+                        // field comes before the one with only a message, which any map fits.
                         try
                         {
                             // First try: Standard ChatGptResponse structure
                             var chatGptResponse = MessagePackSerializer.Deserialize<ChatGptResponse>(responseBytes);
                             if (chatGptResponse.Data?.Messages != null && chatGptResponse.Data.Messages.Count > 0)
                             {
-                                responseMessage = string.Join("\n", chatGptResponse.Data.Messages);
+                                messages = chatGptResponse.Data.Messages;
+                                responseMessage = string.Join("\n", messages);
                             }
                         }
                         catch
                         {
                             try
                             {
-                                // Second try: Simple response with just message
-                                var simpleResponse = MessagePackSerializer.Deserialize<SimpleChatGptResponse>(responseBytes);
-                                responseMessage = simpleResponse.Message;
+                                // Second try: Alternative response structure
+                                var altResponse = MessagePackSerializer.Deserialize<AlternativeChatGptResponse>(responseBytes);
+                                responseMessage = altResponse.Data ?? altResponse.Message;
                             }
                             catch
                             {
                                 try
                                 {
-                                    // Third try: Alternative response structure
-                                    var altResponse = MessagePackSerializer.Deserialize<AlternativeChatGptResponse>(responseBytes);
-                                    responseMessage = altResponse.Data ?? altResponse.Message;
+                                    // Third try: Simple response with just message
+                                    var simpleResponse = MessagePackSerializer.Deserialize<SimpleChatGptResponse>(responseBytes);
+                                    responseMessage = simpleResponse.Message;
                                 }
                                 catch
                                 {
@@ -332,11 +336,11 @@ namespace BelveTia
 
                         if (!string.IsNullOrEmpty(responseMessage))
                         {
-                            // Answers are split one per line, so an answer that itself contains
-                            // newlines takes up several slots and shifts every later answer. Mixed
-                            // "\r\n" endings give no empty entries because empties are removed.
-                            // Example: "a\r\nb" with 2 prompts gives ["a","b"].
-                            string[] answers = responseMessage.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                            // The standard shape's answers are taken as they are, so an answer
+                            // with line breaks keeps its slot. A single text is split one answer
+                            // per line; mixed "\r\n" endings give no empty entries because
+                            // empties are removed. Example: "a\r\nb" with 2 prompts gives ["a","b"].
+                            string[] answers = messages?.ToArray() ?? responseMessage.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
 
                             // If we have at least as many answers as prompts, take one answer per prompt
                             if (!(answers.Length < prompts.Count))

@@ -238,8 +238,18 @@ namespace BelveTia
                     _currentSignInViewModel.IsLoading = false;
                 }
                 // The destination is checked again after login. Status 2 opens project creation,
-                // and every other value, including 0, opens the main tabs.
-                int status = await DataSaver.WindowToOpen();
+                // and every other value, including 0, opens the main tabs. A failed check goes
+                // back to sign-in, as at launch.
+                int status;
+                try
+                {
+                    status = await DataSaver.WindowToOpen();
+                }
+                catch
+                {
+                    ShowSignIn();
+                    return;
+                }
                 if (status == 2)
                 {
                     ShowCreateProject();

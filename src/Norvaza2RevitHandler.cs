@@ -40,6 +40,8 @@ public class Norvaza2RevitHandler : IExternalEventHandler
     // Adds shared parameter by Categories
     public void Execute(UIApplication app)
     {
+        // Cleared when an item fails to be written, so that the caller learns of it.
+        bool allItemsWritten = true;
         // Ensure completion callback is called even if execution is cancelled
         try
         {
@@ -70,8 +72,9 @@ public class Norvaza2RevitHandler : IExternalEventHandler
                     FilteredElementCollector groupCollector = new FilteredElementCollector(Doc)
                         .OfClass(typeof(Group));
 
-                    // Ungroup each group instance
-                    foreach (Group group in groupCollector.Cast<Group>())
+                    // Ungroup each group instance; the groups are listed first, since ungrouping
+                    // changes the element table that the collector reads.
+                    foreach (Group group in groupCollector.Cast<Group>().ToList())
                     {
                         // Every group in the whole document is dissolved, not only those of
                         // Category, before any parameter values are written.
@@ -123,8 +126,8 @@ public class Norvaza2RevitHandler : IExternalEventHandler
                         // notice; when several types match, only the first is updated.
                         foreach (var item in Items)
                         {
-                            // A failure on one item is swallowed so the remaining items are still
-                            // written in the same transaction.
+                            // A failure on one item is noted so the remaining items are still
+                            // written in the same transaction, and the run reports false.
                             try
                             {
                                 // Find the corresponding element type based on the item's family and type
@@ -180,6 +183,7 @@ public class Norvaza2RevitHandler : IExternalEventHandler
                             }
                             catch
                             {
+                                allItemsWritten = false;
                             }
                         }
 
@@ -207,14 +211,22 @@ public class Norvaza2RevitHandler : IExternalEventHandler
                 tg.Commit();
             }
         }
+        catch (Exception ex)
+        {
+            // A failure outside the bind transaction, such as while ungrouping, still completes
+            // the caller's wait.
+            TaskDialog.Show("Error", ex.Message);
+            CompletionSource?.TrySetResult(false);
+            return;
+        }
         finally
         {
             // Always call the completion callback
             OnExecutionComplete?.Invoke();
         }
 
-        // Call completion callback with success
-        CompletionSource?.SetResult(true);
+        // Call completion callback with success, or false when an item failed
+        CompletionSource?.SetResult(allItemsWritten);
     }
     #endregion
 
@@ -255,9 +267,12 @@ public class Norvaza2RevitHandler : IExternalEventHandler
         {
             bool isBoundProp = false;
 
-            // iterate through the SharedParams to verify its in place
-            foreach (Definition definition in bindings)
+            // iterate through the SharedParams to verify its in place; enumerating the map
+            // itself gives the bindings, its iterator's Key the definitions
+            DefinitionBindingMapIterator iterator = bindings.ForwardIterator();
+            while (iterator.MoveNext())
             {
+                Definition definition = iterator.Key;
                 // Matching is by definition name only, so any bound parameter of the same name
                 // counts.
                 if (definition != null && definition.Name == param)

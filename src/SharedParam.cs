@@ -99,7 +99,7 @@ namespace BelveTia
             string sharedParamFile = PathHelper.GetNorvazaResourcePath("NorvazaSP.txt");
             Autodesk.Revit.ApplicationServices.Application app = doc.Application;
             // This sets the application-wide shared parameter file, so it stays in effect for
-            // later OpenSharedParameterFile calls, including the one in UpdateSharedParameters.
+            // later OpenSharedParameterFile calls.
             app.SharedParametersFilename = sharedParamFile;
             DefinitionFile definitionFile = app.OpenSharedParameterFile();
 
@@ -131,14 +131,19 @@ namespace BelveTia
 
             InstanceBinding instanceBinding = app.Create.NewInstanceBinding(categorySet);
 
+            bool bound;
             using (Transaction tx = new Transaction(doc, "Bind Shared Parameter"))
             {
                 tx.Start();
-                doc.ParameterBindings.Insert(definition, instanceBinding, GroupTypeId.IdentityData);
+                bound = doc.ParameterBindings.Insert(definition, instanceBinding, GroupTypeId.IdentityData);
                 tx.Commit();
             }
 
-            TaskDialog.Show("Success", $"Shared parameter '{sharedParamName}' bound to {builtInCategory} successfully.");
+            // Insert changes nothing and returns false when the parameter is already bound.
+            if (bound)
+                TaskDialog.Show("Success", $"Shared parameter '{sharedParamName}' bound to {builtInCategory} successfully.");
+            else
+                TaskDialog.Show("Error", $"Shared parameter '{sharedParamName}' is already bound; {builtInCategory} was not added.");
         }
 
         /// <summary>
@@ -150,57 +155,70 @@ namespace BelveTia
             string currentDir = Assembly.GetExecutingAssembly().Location;
             string sharedParamFile = PathHelper.GetNorvazaResourcePath("NorvazaSP.txt");
             Autodesk.Revit.ApplicationServices.Application app = doc.Application;
+            // The shared parameter file is an application-wide setting: the user's own is put
+            // back at the end.
+            string previousSharedParamFile = app.SharedParametersFilename;
             app.SharedParametersFilename = sharedParamFile;
-            DefinitionFile definitionFile = app.OpenSharedParameterFile();
-
-            if (definitionFile == null)
+            try
             {
-                TaskDialog.Show("Error", "Failed to open shared parameter file.");
-                return;
-            }
+                DefinitionFile definitionFile = app.OpenSharedParameterFile();
 
-            DefinitionGroup definitionGroup = definitionFile.Groups.get_Item("Norvaza");
-            if (definitionGroup == null)
-            {
-                TaskDialog.Show("Error", "Failed to find group in shared parameter file.");
-                return;
-            }
-
-            foreach (var name in sharedParamNames)
-            {
-                Definition definition = definitionGroup.Definitions.get_Item(name);
-                if (definition == null)
+                if (definitionFile == null)
                 {
-                    TaskDialog.Show("Error", $"Failed to find the '{name}' parameter in shared parameter file.");
+                    TaskDialog.Show("Error", "Failed to open shared parameter file.");
                     return;
                 }
 
-                CategorySet categorySet = app.Create.NewCategorySet();
-                foreach (BuiltInCategory builtInCategory in builtInCategories)
+                DefinitionGroup definitionGroup = definitionFile.Groups.get_Item("Norvaza");
+                if (definitionGroup == null)
                 {
-                    Category category = doc.Settings.Categories.get_Item(builtInCategory);
-                    categorySet.Insert(category);
+                    TaskDialog.Show("Error", "Failed to find group in shared parameter file.");
+                    return;
                 }
 
-                InstanceBinding instanceBinding = app.Create.NewInstanceBinding(categorySet);
-                // Insert returns false without throwing when the definition is already bound, so
-                // existing bindings keep their categories.
-                doc.ParameterBindings.Insert(definition, instanceBinding, GroupTypeId.IdentityData);
+                foreach (var name in sharedParamNames)
+                {
+                    Definition definition = definitionGroup.Definitions.get_Item(name);
+                    if (definition == null)
+                    {
+                        TaskDialog.Show("Error", $"Failed to find the '{name}' parameter in shared parameter file.");
+                        return;
+                    }
 
+                    CategorySet categorySet = app.Create.NewCategorySet();
+                    foreach (BuiltInCategory builtInCategory in builtInCategories)
+                    {
+                        Category category = doc.Settings.Categories.get_Item(builtInCategory);
+                        categorySet.Insert(category);
+                    }
+
+                    InstanceBinding instanceBinding = app.Create.NewInstanceBinding(categorySet);
+                    // Insert returns false without throwing when the definition is already bound,
+                    // so existing bindings keep their categories.
+                    doc.ParameterBindings.Insert(definition, instanceBinding, GroupTypeId.IdentityData);
+
+                }
+            }
+            finally
+            {
+                app.SharedParametersFilename = previousSharedParamFile;
             }
         }
 
         /// <summary>
         /// Builds a schedule with Family, Type and the shared parameter columns. The schedule is
-        /// created and committed even when the shared parameter is not found.
+        /// created and committed even when the shared parameter is not found. View names are
+        /// unique, so a schedule of that name from an earlier call is kept as it is.
         /// </summary>
         public void CreateSharedParamSchedule(Document doc, string sharedParamName, BuiltInCategory builtInCategory)
         {
+            string scheduleName = builtInCategory.ToString() + " Schedule with " + sharedParamName;
+            if (new FilteredElementCollector(doc).OfClass(typeof(ViewSchedule)).Any(v => v.Name == scheduleName)) return;
             using (Transaction tx = new Transaction(doc, "Create Schedule"))
             {
                 tx.Start();
                 ViewSchedule newSchedule = ViewSchedule.CreateSchedule(doc,new ElementId(builtInCategory));
-                newSchedule.Name = builtInCategory.ToString() + " Schedule with " + sharedParamName;
+                newSchedule.Name = scheduleName;
 
                 ScheduleDefinition definition = newSchedule.Definition;
 
@@ -227,10 +245,11 @@ namespace BelveTia
         /// <summary>
         /// Writes each value to the parameter of the same name on every collected element whose
         /// type is elementType. Names and values pair by index and must have equal counts. Needs an
-        /// open transaction and a shared parameter file already set on the application.
+        /// open transaction; reads the names from the Norvaza shared parameter file.
         /// </summary>
         public void UpdateSharedParameters(Document doc, List<string> sharedParamNames, List<string> sharedParamValues, ElementType elementType, FilteredElementCollector elementCollector)
         {
+            string previousSharedParamFile = doc.Application.SharedParametersFilename;
             try
             {
                 if (sharedParamNames.Count != sharedParamValues.Count)
@@ -240,11 +259,13 @@ namespace BelveTia
                 }
 
                 Autodesk.Revit.ApplicationServices.Application app = doc.Application;
+                app.SharedParametersFilename = PathHelper.GetNorvazaResourcePath("NorvazaSP.txt");
 
                 DefinitionFile defFile = app.OpenSharedParameterFile();
-                // Throws NullReferenceException if no shared parameter file is set or it has no
-                // "Norvaza" group; the outer catch rethrows it.
+                // Throws NullReferenceException if the file is missing or has no "Norvaza" group;
+                // the outer catch rethrows it.
                 DefinitionGroup defGroup = defFile.Groups.get_Item("Norvaza");
+                Exception failure = null;
 
                 for (int i = 0; i < sharedParamNames.Count; i++)
                 {
@@ -272,7 +293,7 @@ namespace BelveTia
                                 {
                                     // Set with a string only succeeds for text parameters; for
                                     // other storage types it throws, and the inner catch moves on
-                                    // to the next name.
+                                    // to the next name and reports the failure at the end.
                                     parameter.Set(sharedParamValue);
                                 }
                                 updated_elements.Add(element.Id.ToString());
@@ -283,14 +304,22 @@ namespace BelveTia
                     catch (Exception ex)
                     {
                         // A failure drops only the rest of the current name, and elements already
-                        // set for it keep their new value.
+                        // set for it keep their new value; it is thrown once the other names are
+                        // written, so the caller learns of it.
+                        failure = ex;
                         continue;
                     }
                 }
+                if (failure != null) throw failure;
             }
             catch (Exception ex)
             {
                 throw;
+            }
+            finally
+            {
+                // The user's own shared parameter file is put back.
+                doc.Application.SharedParametersFilename = previousSharedParamFile;
             }
         }
 

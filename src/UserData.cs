@@ -234,9 +234,8 @@ namespace BelveTia
         }
 
         /// <summary>
-        /// A missing file gives an empty container. An empty or "null" file makes cookieList null
-        /// and the foreach throws. Each cookie is re-added under the service host whatever domain
-        /// it was saved with.
+        /// A missing, empty or "null" file gives an empty container. Each cookie is re-added under
+        /// the service host whatever domain it was saved with.
         /// </summary>
         public static CookieContainer LoadCookies(string filePath)
         {
@@ -245,7 +244,7 @@ namespace BelveTia
             {
                 var json = System.IO.File.ReadAllText(filePath);
                 var cookieList = JsonConvert.DeserializeObject<List<Cookie>>(json);
-                foreach (var cookie in cookieList)
+                foreach (var cookie in cookieList ?? new List<Cookie>())
                 {
                     cookieContainer.Add(new Uri("https://api.estimating-service.example"), cookie);
                 }

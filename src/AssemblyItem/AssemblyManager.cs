@@ -171,6 +171,9 @@ namespace BelveTia.AssemblyItem
                 // Try to check if the parameter exists in the shared parameter file
                 BindingMap bindingMap = _doc.ParameterBindings;
                 bool parameterExists = false;
+                // The shared parameter file is an application-wide setting: the user's own is put
+                // back once the check is done.
+                string previousSharedParamFile = _doc.Application.SharedParametersFilename;
                 
                 try
                 {
@@ -210,6 +213,10 @@ namespace BelveTia.AssemblyItem
                 {
                     // If we fail to check, assume it doesn't exist
                     parameterExists = false;
+                }
+                finally
+                {
+                    _doc.Application.SharedParametersFilename = previousSharedParamFile;
                 }
                 
                 // If parameter doesn't exist, create it

@@ -645,7 +645,8 @@ namespace BelveTia.Schedules
                 Options geomOptions = new Options();
                 GeometryElement geomElement = element.get_Geometry(geomOptions);
 
-                foreach (GeometryObject geomObj in geomElement)
+                // An element without geometry gives null and counts as no volume.
+                foreach (GeometryObject geomObj in geomElement ?? Enumerable.Empty<GeometryObject>())
                 {
                     if (geomObj is Solid solid && solid.Volume > 0)
                     {

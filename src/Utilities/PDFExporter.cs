@@ -142,8 +142,8 @@ namespace BelveTia.Utilities
 
             System.IO.File.WriteAllText(path, JsonConvert.SerializeObject(metadata, Formatting.Indented));
 
-            // Restarts numbering for file names. It only advances after a successful commit, so a
-            // failed view doesn't leave a gap in the PDF numbers.
+            // Restarts numbering for file names. It advances for every view, exported or not, so
+            // each file keeps the SheetId that the metadata gave its view.
             i = 1;
             foreach (ElementId id in viewIds)
             {
@@ -165,13 +165,13 @@ namespace BelveTia.Utilities
 
                         transaction.Commit();
                         PDFNames.Add(i.ToString());
-                        i++;
                     }               
                     catch (Exception ex)
                     {
                         Console.WriteLine("Error exporting view: " + ex.Message);
                     }
                 }
+                i++;
             }
             if (nonPrintable.Count > 0)
             {

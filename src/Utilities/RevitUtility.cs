@@ -173,8 +173,8 @@ namespace BelveTia.Utilities
             // Process inches if present
             if (parts.Length > 1)
             {
-                // Clean up inches part (remove quote, trim)
-                string inchesPart = parts[1].Replace("\"", "").Trim();
+                // Clean up inches part (remove quote, the dash of 5' - 6", trim)
+                string inchesPart = parts[1].Replace("\"", "").Trim().TrimStart('-').Trim();
                 
                 // Handle fraction inches (e.g., 11 1/4)
                 if (inchesPart.Contains(" "))

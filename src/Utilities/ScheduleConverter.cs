@@ -45,7 +45,7 @@ namespace BelveTia.Utilities
         /// <summary>
         /// Expected layout: line 0 holds the table name, line 1 the column headers, then subheader
         /// lines up to the first blank line, then data rows. Any exception is written to the
-        /// console and no output file is produced.
+        /// console and thrown again, and no output file is produced.
         /// </summary>
         public static void txt2json(string inputFilePath, string outputFilePath)
         {
@@ -86,6 +86,8 @@ namespace BelveTia.Utilities
             catch (Exception ex)
             {
                 Console.WriteLine(ex.ToString());
+                // A file from an earlier run must not be read as this schedule's.
+                throw;
             }
 
         }
@@ -430,10 +432,10 @@ namespace BelveTia.Utilities
             }
 
             /// <summary>
-            /// Rows begin after the first blank line, the one that ends the header block. A row
-            /// with only its first cell filled is a group heading and is skipped. A grand-total row
-            /// counts only when it is the last line and the text after its first ':' contains a
-            /// number, otherwise it throws.
+            /// Rows begin after the first blank line, the one that ends the header block. A
+            /// grand-total row counts only when it is the last line and the text after its first
+            /// ':' contains a number, otherwise it throws. Any other row with only its first cell
+            /// filled is a group heading and is skipped.
             /// </summary>
             public static JArray ScheduleArray(string[] lines, List<string> headerRowItems, List<string> groupParam, out bool result, out int number)
             {
@@ -457,6 +459,12 @@ namespace BelveTia.Utilities
                 for (int i = emptyLine; i < lines.Length; i++)
                 {
                     var splitByTab = lines[i].Split('\t').Select(item => item.Trim('"')).ToList();
+                    if (i == lines.Length - 1 && splitByTab[0].IndexOf("Grand total", StringComparison.OrdinalIgnoreCase) >= 0)
+                    {
+                        num = ExtractNumberFromString(lines[i].Split(':')[1]);
+                        isA = true;
+                        break;
+                    }
                     if (CheckArray(splitByTab))
                     {
                         continue;
@@ -465,12 +473,6 @@ namespace BelveTia.Utilities
                     // so each row gets the label of its own group.
                     if (group) splitByTab.Add(groupParam[count]);
                     count++;
-                    if (i == lines.Length - 1 && splitByTab[0].IndexOf("Grand total", StringComparison.OrdinalIgnoreCase) >= 0)
-                    {
-                        num = ExtractNumberFromString(lines[i].Split(':')[1]);
-                        isA = true;
-                        break;
-                    }
                     JObject rowObject = new JObject();
                     // Rows shorter than the header list throw here; extra trailing cells are
                     // ignored.

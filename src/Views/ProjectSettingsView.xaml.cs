@@ -141,8 +141,8 @@ namespace BelveTia.Views
             try
             {
                 var client = new AddItemClient();
-                // Called even with an empty name or zero rates, and the result and any failure are
-                // dropped with no feedback.
+                // Called even with an empty name or zero rates; the result is dropped, and a
+                // failure is shown.
                 var _ = await client.CreateItemAsync(
                     name,
                     description,
@@ -154,8 +154,9 @@ namespace BelveTia.Views
                     unit
                 );
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show("The item could not be created: " + ex.Message, "Norvaza", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

@@ -53,7 +53,8 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(BuiltInParameter parameter) =>
             OwnParameters.FirstOrDefault(p => p.Id.Value == (long)parameter);
 
-        public GeometryElement get_Geometry(Options options) => new GeometryElement(Geometry);
+        /// <summary>Null for an element without geometry, as in Revit.</summary>
+        public GeometryElement get_Geometry(Options options) => Geometry.Count == 0 ? null : new GeometryElement(Geometry);
         public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
 
         /// <summary>Stand-in only: sets a built-in parameter, adding it on first use.</summary>
@@ -226,6 +227,8 @@ namespace Autodesk.Revit.DB
         public ProjectInfo ProjectInformation { get; }
 
         internal IEnumerable<Element> AllElements => _elements.Values.ToList();
+        /// <summary>Counts additions and removals, so that a collector can tell its document changed.</summary>
+        internal int Changes { get; private set; }
         internal ElementId NewId() => new ElementId(_nextId++);
 
         /// <summary>
@@ -238,6 +241,7 @@ namespace Autodesk.Revit.DB
             element.Id = NewId();
             element.Document = this;
             _elements[element.Id.Value] = element;
+            Changes++;
             if (element is ElementType type)
             {
                 element.Set(BuiltInParameter.IFC_TYPE_GUID, NewIfcGuid());
@@ -257,7 +261,7 @@ namespace Autodesk.Revit.DB
 
         private static string NewIfcGuid() => Guid.NewGuid().ToString("N").Substring(0, 22);
 
-        internal void Remove(Element element) => _elements.Remove(element.Id.Value);
+        internal void Remove(Element element) { _elements.Remove(element.Id.Value); Changes++; }
 
         public Element GetElement(ElementId id)
         {
@@ -338,8 +342,17 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementIdIterator GetElementIdIterator() => new FilteredElementIdIterator(this.Select(e => e.Id).ToList());
 
-        public IEnumerator<Element> GetEnumerator() =>
-            _doc.AllElements.Where(e => _filters.All(f => f(e))).GetEnumerator();
+        /// <summary>As in Revit, the iteration cannot go on once an element was added or removed.</summary>
+        public IEnumerator<Element> GetEnumerator()
+        {
+            int changes = _doc.Changes;
+            foreach (Element element in _doc.AllElements.Where(e => _filters.All(f => f(e))))
+            {
+                yield return element;
+                if (_doc.Changes != changes)
+                    throw new InvalidOperationException("The iterator cannot proceed due to changes made to the Element table.");
+            }
+        }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -219,7 +219,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>Bindings keyed by definition name; enumerating gives the bound definitions.</summary>
-    public class BindingMap : IEnumerable<Definition>
+    public class BindingMap : System.Collections.IEnumerable
     {
         private readonly Document _doc;
         private readonly List<(Definition Definition, ElementBinding Binding, ElementId Id)> _entries = new List<(Definition, ElementBinding, ElementId)>();
@@ -253,8 +253,24 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public IEnumerator<Definition> GetEnumerator() => _entries.Select(e => e.Definition).ToList().GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+        public DefinitionBindingMapIterator ForwardIterator() =>
+            new DefinitionBindingMapIterator(_entries.Select(e => (e.Definition, (Binding)e.Binding)).ToList());
+
+        /// <summary>As in Revit, enumerating the map gives its bindings; ForwardIterator's Key gives the definitions.</summary>
+        public System.Collections.IEnumerator GetEnumerator() => ForwardIterator();
+    }
+
+    public class DefinitionBindingMapIterator : System.Collections.IEnumerator
+    {
+        private readonly List<(Definition Key, Binding Value)> _entries;
+        private int _index = -1;
+
+        internal DefinitionBindingMapIterator(List<(Definition, Binding)> entries) { _entries = entries; }
+
+        public Definition Key => _entries[_index].Key;
+        public object Current => _entries[_index].Value;
+        public bool MoveNext() => ++_index < _entries.Count;
+        public void Reset() => _index = -1;
     }
 
 }

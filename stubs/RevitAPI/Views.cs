@@ -13,6 +13,18 @@ namespace Autodesk.Revit.DB
         public int Scale { get; set; } = 96;
         public bool CanBePrinted { get; set; } = true;
         public string Title => Name;
+
+        /// <summary>As in Revit, two views of one kind cannot share a name.</summary>
+        public override string Name
+        {
+            get => base.Name;
+            set
+            {
+                if (Document != null && new FilteredElementCollector(Document).OfClass(GetType()).Any(v => v != this && v.Name == value))
+                    throw new ArgumentException("The name \"" + value + "\" is already in use.");
+                base.Name = value;
+            }
+        }
     }
 
     public class View3D : View { }

@@ -90,7 +90,11 @@ namespace BelveTia.Tests
                 item.AssemblyComponents[2].LineItemId = "LI-072100";
                 Assert.True(item.AssemblyComponents[2].IsUserAssigned);
 
+                // The user's own shared parameter file stays the application's setting.
+                string userParameters = Path.Combine(UserData.FolderPath, "user-parameters.txt");
+                doc.Application.SharedParametersFilename = userParameters;
                 Assert.True(await vm.SaveAsync());
+                Assert.Equal(userParameters, doc.Application.SharedParametersFilename);
                 Assert.False(vm.Unsaved);
                 Assert.Equal(1, walls.CompletionStatus);
                 Assert.Equal(1, completionChanges);

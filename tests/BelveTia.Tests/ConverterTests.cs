@@ -20,8 +20,10 @@ namespace BelveTia.Tests
                 "Doors", "Family\tType", "", "Level 1\t", "Single\tA", "Single\tB", "Level 2\t", "Double\tC", "Grand total: 3\t",
             };
             ScheduleConverter.JSONData.InitStructures(lines, out var headers, out _, out var groups);
-            var rows = ScheduleConverter.JSONData.ScheduleArray(lines, headers, groups, out _, out _);
+            var rows = ScheduleConverter.JSONData.ScheduleArray(lines, headers, groups, out bool hasTotal, out int total);
             Assert.Equal(new[] { "A", "B", "C" }, rows.Select(r => (string)r["Type"]));
+            Assert.True(hasTotal);
+            Assert.Equal(3, total);
             Assert.Equal(new[] { "Level 1", "Level 1", "Level 2" }, rows.Select(r => (string)r["Group"]));
         }
 
@@ -66,6 +68,22 @@ namespace BelveTia.Tests
             Assert.Equal(10.0, (double)grouped["H"]);
             Assert.Equal(200.0, (double)grouped["A"]);
             Assert.Equal(80.0, (double)grouped["P"]);
+        }
+
+        [Fact]
+        public void ParseFeetAndInches_ReadsTheInchesAfterTheDash()
+        {
+            Assert.Equal(5.5, RevitUtility.ParseFeetAndInches("5' - 6\""));
+            Assert.Equal(5.5, RevitUtility.ParseFeetAndInches("5'-6\""));
+            Assert.Equal(5.9375, RevitUtility.ParseFeetAndInches("5' - 11 1/4\""));
+        }
+
+        [Fact]
+        public void ElementVolume_OfAnElementWithoutVolumeOrGeometry_IsZero()
+        {
+            Document doc = TestEnvironment.Reset();
+            var floor = doc.Add(new Floor { Category = Category.GetCategory(doc, BuiltInCategory.OST_Floors) });
+            Assert.Equal(0, JsonCollapse.GetElementVolumeByIfcGuid(floor.LookupParameter("IfcGUID").AsString()));
         }
     }
 }

@@ -18,6 +18,7 @@ namespace BelveTia.Tests
         {
             Document doc = TestEnvironment.Reset();
             Assert.Equal(0, SharedParam.DoesParameterExist(doc, BuiltInCategory.OST_Doors, "MasterFormat"));
+            doc.Add(new Group());
 
             var handler = new Norvaza2RevitHandler
             {
@@ -42,6 +43,13 @@ namespace BelveTia.Tests
             // Walls are bound too but not yet filled; windows have no instances.
             Assert.Equal(0, SharedParam.DoesParameterExist(doc, BuiltInCategory.OST_Walls, "MasterFormat"));
             Assert.Equal(2, SharedParam.DoesParameterExist(doc, BuiltInCategory.OST_Windows, "MasterFormat"));
+            Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(Group)));
+
+            // A second call finds the schedule that the first one made.
+            var shared = new SharedParam();
+            shared.CreateSharedParamSchedule(doc, "LineItem", BuiltInCategory.OST_Doors);
+            shared.CreateSharedParamSchedule(doc, "LineItem", BuiltInCategory.OST_Doors);
+            Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(ViewSchedule)), v => v.Name == "OST_Doors Schedule with LineItem");
         }
 
         [Fact]

@@ -110,6 +110,12 @@ namespace BelveTia.Tests
         }
 
         [Fact]
+        public void LoadCookies_OfAnEmptyFile_GivesAnEmptyContainer()
+        {
+            Assert.Equal(0, UserData.LoadCookies(System.IO.Path.GetTempFileName()).Count);
+        }
+
+        [Fact]
         public async Task CreateItemAsync_AddsAnItemThatTheServiceThenMatches()
         {
             TestEnvironment.Reset();
