@@ -146,8 +146,8 @@ namespace BelveTia
                     bool isPro = UserData.PlanTier == 1; // 1=Pro
 
                     // Update badge background based on plan
-                    var tp = new System.Windows.Media.SolidColorBrush(Color.FromRgb(203, 213, 225));
-                    var tpDark = new System.Windows.Media.SolidColorBrush(Color.FromRgb(15, 23, 42));
+                    var lightGrayBrush = new System.Windows.Media.SolidColorBrush(Color.FromRgb(203, 213, 225));
+                    var darkTextBrush = new System.Windows.Media.SolidColorBrush(Color.FromRgb(15, 23, 42));
 
                     if (this.FindName("PlanBadgeBorder") is Border badgeBorder)
                     {
@@ -161,15 +161,15 @@ namespace BelveTia
                             }
                             catch
                             {
-                                badgeBorder.Background = tp;
+                                badgeBorder.Background = lightGrayBrush;
                             }
                             planTb.Foreground = System.Windows.Media.Brushes.White;
                         }
                         else
                         {
                             // Free plan: Light gray background, dark text
-                            badgeBorder.Background = tp;
-                            planTb.Foreground = tpDark;
+                            badgeBorder.Background = lightGrayBrush;
+                            planTb.Foreground = darkTextBrush;
                         }
                     }
                 }
@@ -283,7 +283,7 @@ namespace BelveTia
                 Orientation = Orientation.Horizontal,
             };
 
-            var combo_container = new StackPanel
+            var dotsContainer = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Margin = new System.Windows.Thickness(0, 0, 12, 0)
@@ -313,7 +313,7 @@ namespace BelveTia
                 };
 
                 dot.BeginAnimation(OpacityProperty, dotAnimation);
-                combo_container.Children.Add(dot);
+                dotsContainer.Children.Add(dot);
             }
 
             var loadingText = new TextBlock
@@ -325,7 +325,7 @@ namespace BelveTia
                 VerticalAlignment = VerticalAlignment.Center
             };
 
-            container.Children.Add(combo_container);
+            container.Children.Add(dotsContainer);
             container.Children.Add(loadingText);
             MainContentHost.Children.Add(container);
 
@@ -575,7 +575,7 @@ namespace BelveTia
             // If leaving Categories (index 0)
             if (current == 0 && targetIndex != 0)
             {
-                if (tabControl.Items.Count > 0 && tabControl.Items[0] is TabItem first && first.Content is Views.SharedParamView sp)
+                if (tabControl.Items.Count > 0 && tabControl.Items[0] is TabItem categoriesTab && categoriesTab.Content is Views.SharedParamView sp)
                 {
                     if (sp.Unsaved)
                     {
@@ -607,7 +607,7 @@ namespace BelveTia
             // If leaving Modeling (index 2)
             if (current == 2 && targetIndex != 2)
             {
-                if (tabControl.Items.Count > 2 && tabControl.Items[2] is TabItem second && second.Content is Views.SaveAndSyncView saveAndSync)
+                if (tabControl.Items.Count > 2 && tabControl.Items[2] is TabItem modelingTab && modelingTab.Content is Views.SaveAndSyncView saveAndSync)
                 {
                     // Check if upload is in progress (step 4 is processing step)
                     if (saveAndSync.DataContext is ViewModels.SaveAndSyncViewModel vm)
@@ -804,7 +804,7 @@ namespace BelveTia
                     // Leaving Categories (0)
                     if (current == 0 && clickedIndex != 0)
                     {
-                        if (parentTabControl.Items[0] is TabItem first && first.Content is Views.SharedParamView sp && sp.Unsaved)
+                        if (parentTabControl.Items[0] is TabItem categoriesTab && categoriesTab.Content is Views.SharedParamView sp && sp.Unsaved)
                         {
                             // The click is marked handled before the prompt so the TabControl does
                             // not switch tabs by itself. A switch only happens below, and only
@@ -834,7 +834,7 @@ namespace BelveTia
                     // Leaving Modeling (2)
                     if (current == 2 && clickedIndex != 2)
                     {
-                        if (parentTabControl.Items[2] is TabItem second && second.Content is Views.SaveAndSyncView saveAndSync)
+                        if (parentTabControl.Items[2] is TabItem modelingTab && modelingTab.Content is Views.SaveAndSyncView saveAndSync)
                         {
                             if (saveAndSync.DataContext is ViewModels.SaveAndSyncViewModel vm)
                             {

@@ -63,10 +63,10 @@ public class Norvaza2RevitHandler : IExternalEventHandler
                 tg.Start();
 
                 // Create and start a transaction
-                using (Transaction tkun = new Transaction(Doc, "Ungroup Elements"))
+                using (Transaction ungroupTransaction = new Transaction(Doc, "Ungroup Elements"))
                 {
                     // Start the transaction
-                    tkun.Start();
+                    ungroupTransaction.Start();
 
                     // Find all group instances in the document
                     FilteredElementCollector groupCollector = new FilteredElementCollector(Doc)
@@ -82,7 +82,7 @@ public class Norvaza2RevitHandler : IExternalEventHandler
                     }
 
                     // Commit the transaction
-                    tkun.Commit();
+                    ungroupTransaction.Commit();
                 }
 
                 // Create and start a transaction

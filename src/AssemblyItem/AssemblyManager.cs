@@ -179,8 +179,8 @@ namespace BelveTia.AssemblyItem
                 {
                     // Access shared parameter file
                     var app = _doc.Application;
-                    string exePath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                    string sharedParamFilePath = Path.Combine(exePath, "Resources", "NorvazaSP.txt");
+                    string addinDirectory = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                    string sharedParamFilePath = Path.Combine(addinDirectory, "Resources", "NorvazaSP.txt");
                     
                     // Set the shared parameter file to our custom file
                     app.SharedParametersFilename = sharedParamFilePath;

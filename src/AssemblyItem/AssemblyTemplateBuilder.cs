@@ -53,7 +53,7 @@ namespace BelveTia.AssemblyItem
                     throw new ArgumentException("Invalid category. Use 'Wall', 'Floor', or 'Roof'.");
             }
 
-            List<dynamic> jsonWalls = new List<dynamic>();
+            List<dynamic> jsonTypes = new List<dynamic>();
 
             foreach (var type in typesToExport)
             {
@@ -71,7 +71,7 @@ namespace BelveTia.AssemblyItem
 
                     // IsCore follows the Structure function only, not the compound structure's own
                     // core boundaries, so a non-structure layer inside the core reports false.
-                    var jsonWall = new
+                    var jsonType = new
                     {
                         Family = type.FamilyName,
                         Type = type.Name,
@@ -84,13 +84,13 @@ namespace BelveTia.AssemblyItem
                             IsCore = layer.Function == MaterialFunctionAssignment.Structure
                         }).ToList()
                     };
-                    jsonWalls.Add(jsonWall);
+                    jsonTypes.Add(jsonType);
                 }
             }
 
             // Widths are serialized in the document's internal length units, so a 200 mm layer is
             // written as about 0.656 rather than 200.
-            string json = JsonConvert.SerializeObject(jsonWalls, Formatting.Indented);
+            string json = JsonConvert.SerializeObject(jsonTypes, Formatting.Indented);
             // An existing file at this path is overwritten; with no matching types the file holds
             // an empty JSON array.
             File.WriteAllText(outputPath, json);

@@ -563,10 +563,10 @@ namespace BelveTia.Schedules
                 if (string.IsNullOrEmpty(ifcGuid)) continue;
 
                 // Volume (in CY)
-                double volumeCF = GetElementVolumeByIfcGuid(ifcGuid);
+                double volumeCY = GetElementVolumeByIfcGuid(ifcGuid);
                 
                 // Convert to pounds: CY * density (lbs/ft³) * 27 (cubic feet per cubic yard)
-                double massLBS = volumeCF * density * 27;
+                double massLBS = volumeCY * density * 27;
                 totalMass += massLBS;
             }
 
@@ -593,8 +593,8 @@ namespace BelveTia.Schedules
                 // This value is already in cubic yards, because the division by 27 happens inside
                 // GetElementVolumeByIfcGuid. The CY total is therefore a sum of yards and needs no
                 // further conversion here.
-                double volumeCF = GetElementVolumeByIfcGuid(ifcGuid);
-                totalVolume += volumeCF;
+                double volumeCY = GetElementVolumeByIfcGuid(ifcGuid);
+                totalVolume += volumeCY;
             }
 
             JObject result = new JObject
@@ -1611,12 +1611,12 @@ namespace BelveTia.Schedules
                     string[] parts = lengthString.Split(new string[] { "'", "\"" }, StringSplitOptions.RemoveEmptyEntries);
                     if (parts.Length >= 1 && double.TryParse(parts[0], out double feet))
                     {
-                        double totalInches = feet;
+                        double totalFeet = feet;
                         if (parts.Length >= 2 && double.TryParse(parts[1], out double inches))
                         {
-                            totalInches += inches / 12.0; // Convert inches to feet
+                            totalFeet += inches / 12.0; // Convert inches to feet
                         }
-                        return totalInches;
+                        return totalFeet;
                     }
                 }
 

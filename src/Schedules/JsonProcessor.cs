@@ -291,7 +291,7 @@ namespace BelveTia.Schedules
                 string family = assembly.Family;
                 string type = assembly.Type;
                 // Find corresponding Assembly element
-                var matchingAssembly = assemblies.FirstOrDefault(a => JsonProcessor.mf((string)a.Family) == JsonProcessor.mf(family) && JsonProcessor.mf((string)a.Type) == JsonProcessor.mf(type));
+                var matchingAssembly = assemblies.FirstOrDefault(a => JsonProcessor.NormalizeForMatch((string)a.Family) == JsonProcessor.NormalizeForMatch(family) && JsonProcessor.NormalizeForMatch((string)a.Type) == JsonProcessor.NormalizeForMatch(type));
 
                 // If found, copy certain properties
                 if (matchingAssembly != null)
@@ -307,7 +307,7 @@ namespace BelveTia.Schedules
             File.WriteAllText(targetFile, updatedTargetJson);
         }
 
-        internal static string mf(string input)
+        internal static string NormalizeForMatch(string input)
         {
             // Quotes are stripped before lowercasing and trimming, so "\"Basic Wall\" " becomes
             // "basic wall". The second Replace can never find a doubled quote once all single

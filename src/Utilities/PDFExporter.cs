@@ -90,30 +90,30 @@ namespace BelveTia.Utilities
 
                         if (view is ViewSheet sheet)
                         {
-                            List<Autodesk.Revit.DB.View> views2 = ((from vp in new FilteredElementCollector(sheet.Document, sheet.Id).OfClass(typeof(Viewport)).Cast<Viewport>()
+                            List<Autodesk.Revit.DB.View> placedViews = ((from vp in new FilteredElementCollector(sheet.Document, sheet.Id).OfClass(typeof(Viewport)).Cast<Viewport>()
                                                                    select (sheet.Document.GetElement(vp.ViewId) as Autodesk.Revit.DB.View)).ToList<Autodesk.Revit.DB.View>());
-                            if (views2.Any())
+                            if (placedViews.Any())
                             {
                                 // A sheet has no useful scale of its own, so the first placed
                                 // viewport's scale stands in. Viewports with other scales are
                                 // ignored.
-                                scale = views2.First().Scale;
+                                scale = placedViews.First().Scale;
                             }
                             // A set, so a level shown by several plans on the sheet is listed
                             // once. The join order follows the set's enumeration.
-                            HashSet<string> list = new HashSet<string>();
-                            foreach (Autodesk.Revit.DB.View view2 in views2)
+                            HashSet<string> levelNames = new HashSet<string>();
+                            foreach (Autodesk.Revit.DB.View placedView in placedViews)
                             {
-                                ViewPlan plan = view2 as ViewPlan;
+                                ViewPlan plan = placedView as ViewPlan;
                                 if (plan != null)
                                 {
-                                    Level level2 = sheet.Document.GetElement(plan.GenLevel.Id) as Level;
-                                    if (level2 != null) list.Add(level2.Name);
+                                    Level planLevel = sheet.Document.GetElement(plan.GenLevel.Id) as Level;
+                                    if (planLevel != null) levelNames.Add(planLevel.Name);
                                 }
                             }
 
 
-                            level = list.Any() ? string.Join(", ", list) : "N/A";
+                            level = levelNames.Any() ? string.Join(", ", levelNames) : "N/A";
                         } else if (view is ViewPlan viewPlan) {
                             Level lvl = view.Document.GetElement(viewPlan.GenLevel.Id) as Level;
                             if (lvl != null) level = lvl.Name;
@@ -126,9 +126,9 @@ namespace BelveTia.Utilities
                         metadata.Add(new { Name = viewName, Scale = scale, ScaleString = scaleString, SheetId = name, Level = level });
 
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        Console.WriteLine("Error exporting view: " + ex2.Message);
+                        Console.WriteLine("Error exporting view: " + ex.Message);
                     }
                     i++;
                 } else
@@ -202,9 +202,9 @@ namespace BelveTia.Utilities
                         viewSet.Insert(view);
                         viewIds.Add(view.Id);
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        Console.WriteLine("Error exporting view: " + view.Name + " - " + ex2.Message);
+                        Console.WriteLine("Error exporting view: " + view.Name + " - " + ex.Message);
                     }
                 }
             }

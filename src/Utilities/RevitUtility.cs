@@ -164,7 +164,7 @@ namespace BelveTia.Utilities
             input = input.Trim();
             
             // Split on feet marker
-            string[] parts = input.Split('\u0027');
+            string[] parts = input.Split('\'');
             // Split always returns at least one element, so parts[0] exists. Input with no
             // apostrophe is read entirely as feet, e.g. "6" gives 6.0.
             if (parts.Length > 0)

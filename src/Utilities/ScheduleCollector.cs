@@ -23,9 +23,9 @@ namespace BelveTia.Utilities
             
 
             List<ViewSchedule> schedules = new();
-            foreach (BuiltInCategory element in UserData.Categories)
+            foreach (BuiltInCategory category in UserData.Categories)
             {
-                schedules.Add(ScheduleCollector.CreateSchedule(doc, element));
+                schedules.Add(ScheduleCollector.CreateSchedule(doc, category));
             }
 
 
@@ -68,7 +68,7 @@ namespace BelveTia.Utilities
                     // Parameters that are not schedulable for this category are skipped by
                     // AddFieldToSchedule. The same list therefore works for every category and
                     // only adds the fields that apply.
-                    List<ElementId> elementIds = new List<ElementId>
+                    List<ElementId> parameterIds = new List<ElementId>
                     {
                     new ElementId(BuiltInParameter.ELEM_CATEGORY_PARAM_MT),
                     new ElementId(BuiltInParameter.ALL_MODEL_TYPE_NAME),
@@ -102,16 +102,16 @@ namespace BelveTia.Utilities
                     }; // List<ElementId>
                     if (builtInCategory == BuiltInCategory.OST_Rooms)
                     {
-                        elementIds.Add(new ElementId(BuiltInParameter.KEYNOTE_PARAM));
-                        elementIds.Add(new ElementId(BuiltInParameter.DOOR_OPERATION_TYPE));
-                        elementIds.Add(new ElementId(BuiltInParameter.DOOR_THRESHOLD_HEIGHT));
-                        elementIds.Add(new ElementId(BuiltInParameter.ROOM_LEVEL_ID)); // Level
-                        elementIds.Add(new ElementId(BuiltInParameter.ROOM_AREA)); // Area
+                        parameterIds.Add(new ElementId(BuiltInParameter.KEYNOTE_PARAM));
+                        parameterIds.Add(new ElementId(BuiltInParameter.DOOR_OPERATION_TYPE));
+                        parameterIds.Add(new ElementId(BuiltInParameter.DOOR_THRESHOLD_HEIGHT));
+                        parameterIds.Add(new ElementId(BuiltInParameter.ROOM_LEVEL_ID)); // Level
+                        parameterIds.Add(new ElementId(BuiltInParameter.ROOM_AREA)); // Area
                     }
                     
-                    foreach (ElementId element in elementIds)
+                    foreach (ElementId parameterId in parameterIds)
                     {
-                        AddFieldToSchedule(scheduleDef, element);
+                        AddFieldToSchedule(scheduleDef, parameterId);
                     }
 
                     // The filter must come after the fields are added, because it looks up an

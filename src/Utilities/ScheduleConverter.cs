@@ -57,7 +57,7 @@ namespace BelveTia.Utilities
                 // The subheaders are read here but never used below.
                 string tableName = ScheduleConverter.JSONData.InitStructures(lines, out List<string> headerRowItems, out List<string[]> subheaders, out List<string> groupParam);
 
-                JArray scheduleArray = ScheduleConverter.JSONData.ScheduleArray(lines, headerRowItems, groupParam, out bool result, out int number);
+                JArray scheduleArray = ScheduleConverter.JSONData.ScheduleArray(lines, headerRowItems, groupParam, out bool hasGrandTotal, out int grandTotal);
 
                 // Key renaming is chosen by substrings of the whole path, so a folder whose name
                 // contains "Windows", "Doors" or "Walls" also triggers these renames.
@@ -79,7 +79,7 @@ namespace BelveTia.Utilities
 
                 rootObject[tableName] = scheduleArray;
                 // "total" is written only when the last line is a grand-total row.
-                if (result) rootObject["total"] = number;
+                if (hasGrandTotal) rootObject["total"] = grandTotal;
 
                 File.WriteAllText(outputFilePath, rootObject.ToString());
             }
@@ -255,10 +255,10 @@ namespace BelveTia.Utilities
         }
 
         /// <summary>
-        /// Adds each JSON file whose name without extension is listed in vs, in directory order.
+        /// Adds each JSON file whose name without extension is listed in scheduleNames, in directory order.
         /// Listed names that have no file are ignored.
         /// </summary>
-        public static void MergeJsonFiles(List<string> vs, string inputFolder, string outputFile)
+        public static void MergeJsonFiles(List<string> scheduleNames, string inputFolder, string outputFile)
         {
 
             List<object> mergedData = new List<object>();
@@ -267,7 +267,7 @@ namespace BelveTia.Utilities
             {
                 string fileName = Path.GetFileNameWithoutExtension(jsonFile);
 
-                if (vs.Contains(fileName))
+                if (scheduleNames.Contains(fileName))
                 {
                     string jsonContent = File.ReadAllText(jsonFile);
                     object jsonData = JsonConvert.DeserializeObject<object>(jsonContent);
@@ -437,7 +437,7 @@ namespace BelveTia.Utilities
             /// ':' contains a number, otherwise it throws. Any other row with only its first cell
             /// filled is a group heading and is skipped.
             /// </summary>
-            public static JArray ScheduleArray(string[] lines, List<string> headerRowItems, List<string> groupParam, out bool result, out int number)
+            public static JArray ScheduleArray(string[] lines, List<string> headerRowItems, List<string> groupParam, out bool hasGrandTotal, out int grandTotal)
             {
                 bool group = false;
                 if (groupParam.Count > 0) { group = true; }
@@ -453,16 +453,16 @@ namespace BelveTia.Utilities
                 }
 
                 JArray scheduleArray = new JArray();
-                int num = 0;
-                bool isA = false;
+                int total = 0;
+                bool foundGrandTotal = false;
                 int count = 0;
                 for (int i = emptyLine; i < lines.Length; i++)
                 {
                     var splitByTab = lines[i].Split('\t').Select(item => item.Trim('"')).ToList();
                     if (i == lines.Length - 1 && splitByTab[0].IndexOf("Grand total", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        num = ExtractNumberFromString(lines[i].Split(':')[1]);
-                        isA = true;
+                        total = ExtractNumberFromString(lines[i].Split(':')[1]);
+                        foundGrandTotal = true;
                         break;
                     }
                     if (CheckArray(splitByTab))
@@ -483,8 +483,8 @@ namespace BelveTia.Utilities
                     }
                     scheduleArray.Add(rowObject);
                 }
-                result = isA;
-                number = num;
+                hasGrandTotal = foundGrandTotal;
+                grandTotal = total;
                 return scheduleArray;
             }
 

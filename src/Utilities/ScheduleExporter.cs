@@ -20,9 +20,9 @@ namespace BelveTia.Utilities
                 using (Transaction tx = new Transaction(doc))
                 {
                     tx.Start("Export txt");
-                    ViewScheduleExportOptions vSEOp = new ViewScheduleExportOptions();
+                    ViewScheduleExportOptions exportOptions = new ViewScheduleExportOptions();
                     vs.Export(UserData.SchedulePath.Txt,
-         vs.Name + ".txt", vSEOp);
+         vs.Name + ".txt", exportOptions);
                     tx.Commit();
                 }
             }

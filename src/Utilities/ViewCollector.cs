@@ -38,11 +38,11 @@ namespace BelveTia.Utilities
 
 
             // Sheet numbers are sorted as text, so "A10" comes before "A2".
-            IOrderedEnumerable<ViewSheet> allViews = allViewSheets
+            IOrderedEnumerable<ViewSheet> sortedSheets = allViewSheets
                 .OrderBy(vs => vs.SheetNumber);
 
 
-            return allViews.ToList();
+            return sortedSheets.ToList();
         }
 
         public static List<View> ExtractAllViews(Document doc)
@@ -74,12 +74,12 @@ namespace BelveTia.Utilities
                 .GetCurrentBrowserOrganizationForSheets(doc);
 
             // sort views by their type name
-            IOrderedEnumerable<View> allSheets = allViews
+            IOrderedEnumerable<View> sortedViews = allViews
                 .OrderBy(vs => vs.GetType().Name);
 
-            listofAllViews.AddRange(allSheets.Select(v => v.GetType().Name));
+            listofAllViews.AddRange(sortedViews.Select(v => v.GetType().Name));
 
-            return allSheets.ToList();
+            return sortedViews.ToList();
         }
 
         /// <summary>

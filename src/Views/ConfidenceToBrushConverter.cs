@@ -90,8 +90,8 @@ namespace BelveTia.Views
 			{
 				// Null converts to false, so a missing value shows "Saved", and so does any value
 				// that fails to convert.
-				bool isUns = value is bool b ? b : System.Convert.ToBoolean(value);
-				return isUns ? "Unsaved" : "Saved";
+				bool isUnsaved = value is bool b ? b : System.Convert.ToBoolean(value);
+				return isUnsaved ? "Unsaved" : "Saved";
 			}
 			catch { return "Saved"; }
 		}

@@ -40,18 +40,17 @@ namespace BelveTia.Views
                 // in the tree.
                 var activeBorder = (TryFindResource("PrimaryGradientBrush") as Brush) ?? defaultBorder;
 
-                // Tier 1 counts as Basic; every other value, including zero, is shown as Pro.
-                bool isBasicActive = UserData.PlanTier == 1;
+                // Tier 1 is Pro; every other value, including zero, is Basic.
+                bool isProActive = UserData.PlanTier == 1;
                 // Borders are fixed whatever the tier: the Pro card always gets the active brush
                 // and thicker border.
                 basicCard.BorderBrush = defaultBorder;
                 basicCard.BorderThickness = new Thickness(1);
                 proCard.BorderBrush = activeBorder;
                 proCard.BorderThickness = new Thickness(2);
-                // The "(Current plan)" label goes on the card opposite the tier: Basic active puts
-                // it on Pro and the reverse.
-                if (basicInline != null) basicInline.Text = isBasicActive ? "" : " (Current plan)";
-                if (proInline != null) proInline.Text = isBasicActive ? " (Current plan)" : "";
+                // The "(Current plan)" label goes on the card of the user's tier.
+                if (basicInline != null) basicInline.Text = isProActive ? "" : " (Current plan)";
+                if (proInline != null) proInline.Text = isProActive ? " (Current plan)" : "";
             }
             catch { }
         }
@@ -65,8 +64,8 @@ namespace BelveTia.Views
                 // Reaches the window's non-public handler by name through reflection, so renaming
                 // or changing the signature of that method makes this button do nothing, with no
                 // error.
-                var mi = typeof(MainWindow).GetMethod("LogoutButton_Click", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                mi?.Invoke(mainWindow, new object[] { sender, e });
+                var logoutHandler = typeof(MainWindow).GetMethod("LogoutButton_Click", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                logoutHandler?.Invoke(mainWindow, new object[] { sender, e });
             }
             catch { }
         }

@@ -19,7 +19,7 @@ namespace BelveTia.Views
 
         public void Start()
         {
-            // Lock MainWindow UI and navigation while Quickie runs
+            // Lock MainWindow UI and navigation while the quick estimate runs
             MainWindow? mw = System.Windows.Application.Current?.MainWindow as MainWindow;
             if (mw != null)
             {
