@@ -259,7 +259,6 @@ namespace BelveTia
                 httpClient.DefaultRequestHeaders.Clear();
                 httpClient.DefaultRequestHeaders.Add("Authorization", $"Bearer {RequestHandler.AuthToken}");
 
-                var stopwatch = Stopwatch.StartNew();
                 var response = await httpClient.PostAsync($"{RequestHandler.BaseUrlGPTDemo}/revit-chatgpt", content);
                 // Text is read before the status check so it is available to log in the error
                 // branch.

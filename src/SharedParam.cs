@@ -95,7 +95,6 @@ namespace BelveTia
         /// </summary>
         public void AddSharedParameterToCategory(Document doc, string sharedParamName, BuiltInCategory builtInCategory)
         {
-            string currentDir = Assembly.GetExecutingAssembly().Location;
             string sharedParamFile = PathHelper.GetNorvazaResourcePath("NorvazaSP.txt");
             Autodesk.Revit.ApplicationServices.Application app = doc.Application;
             // This sets the application-wide shared parameter file, so it stays in effect for
@@ -152,7 +151,6 @@ namespace BelveTia
         /// </summary>
         public void InitializeSharedParameters(Document doc, List<string> sharedParamNames, List<BuiltInCategory> builtInCategories)
         {
-            string currentDir = Assembly.GetExecutingAssembly().Location;
             string sharedParamFile = PathHelper.GetNorvazaResourcePath("NorvazaSP.txt");
             Autodesk.Revit.ApplicationServices.Application app = doc.Application;
             // The shared parameter file is an application-wide setting: the user's own is put
@@ -281,9 +279,6 @@ namespace BelveTia
                             continue;
                         }
 
-                        List<string> updated_elements = new List<string>();
-                        List<Element> allModelSpace = new List<Element>();
-
                         foreach (Element element in elementCollector)
                         {
                             if (element.GetTypeId() == elementType.Id)
@@ -296,7 +291,6 @@ namespace BelveTia
                                     // to the next name and reports the failure at the end.
                                     parameter.Set(sharedParamValue);
                                 }
-                                updated_elements.Add(element.Id.ToString());
                             }
                         }
 
@@ -405,8 +399,7 @@ namespace BelveTia
                 results.Add(status);
             }
 
-            List<int> c = results;
-            return c;
+            return results;
         }
 
         /// <summary>

@@ -91,7 +91,7 @@ namespace BelveTia.Utilities
                         if (view is ViewSheet sheet)
                         {
                             List<Autodesk.Revit.DB.View> placedViews = ((from vp in new FilteredElementCollector(sheet.Document, sheet.Id).OfClass(typeof(Viewport)).Cast<Viewport>()
-                                                                   select (sheet.Document.GetElement(vp.ViewId) as Autodesk.Revit.DB.View)).ToList<Autodesk.Revit.DB.View>());
+                                                                   select (sheet.Document.GetElement(vp.ViewId) as Autodesk.Revit.DB.View)).ToList());
                             if (placedViews.Any())
                             {
                                 // A sheet has no useful scale of its own, so the first placed

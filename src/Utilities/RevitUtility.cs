@@ -95,7 +95,7 @@ namespace BelveTia.Utilities
         public static string GetRoomLocation(Room room)
         {
             var location = room.Location;
-            var point = (location as LocationPoint) ?? null;
+            var point = location as LocationPoint;
             XYZ roomLocation =  (point == null) ? XYZ.Zero : point.Point;
             string locationStr = $"\"({roomLocation.X:F2}, {roomLocation.Y:F2}, {roomLocation.Z:F2})\"";
 

@@ -5,8 +5,6 @@ using Autodesk.Revit.DB;
 
 namespace BelveTia.Utilities
 {
-    // New Code
-
     public class RoomData
     {
         public List<RoomInfo> Rooms { get; set; }

@@ -37,7 +37,7 @@ namespace BelveTia.Utilities
         {
             // The schedule name doubles as the lookup key, e.g. OST_Doors gives "Doors". A user
             // schedule with that exact name is returned as it is, whatever its category or fields.
-            string scheduleName = builtInCategory.ToString().Replace("OST_", "") ?? "";
+            string scheduleName = builtInCategory.ToString().Replace("OST_", "");
 
             var viewSchedules = new FilteredElementCollector(doc)
             .OfClass(typeof(ViewSchedule))

@@ -102,7 +102,7 @@ namespace BelveTia.Utilities
         {
             try
             {
-                // 🔥 SAFETY CHECK 1: Does the file exist?
+                // Does the file exist?
                 if (!File.Exists(outputFilePath))
                 {
                     Console.WriteLine("File not found: " + outputFilePath);
@@ -111,7 +111,7 @@ namespace BelveTia.Utilities
 
                 string jsonData = File.ReadAllText(outputFilePath);
 
-                // 🔥 SAFETY CHECK 2: Is the file empty?
+                // Is the file empty?
                 if (string.IsNullOrWhiteSpace(jsonData))
                 {
                     Console.WriteLine("JSON file is empty.");

@@ -6,8 +6,7 @@ using System.Linq;
 namespace BelveTia.Utilities
 {
     /// <summary>
-    /// Collects sheets and views from the document. The browser organization is fetched in both
-    /// methods but never used.
+    /// Collects sheets and views from the document.
     /// </summary>
     public static class ViewCollector
     {
@@ -27,15 +26,10 @@ namespace BelveTia.Utilities
 
             while (itor.MoveNext())
             {
-                ElementId vsId = itor.Current as ElementId;
+                ElementId vsId = itor.Current;
                 ViewSheet vSheet = doc.GetElement(vsId) as ViewSheet;
                 allViewSheets.Add(vSheet);
             }
-
-            BrowserOrganization cbo
-              = BrowserOrganization
-                .GetCurrentBrowserOrganizationForSheets(doc);
-
 
             // Sheet numbers are sorted as text, so "A10" comes before "A2".
             IOrderedEnumerable<ViewSheet> sortedSheets = allViewSheets
@@ -47,8 +41,6 @@ namespace BelveTia.Utilities
 
         public static List<View> ExtractAllViews(Document doc)
         {
-            List<string> listofAllViews = new List<string>();
-
             FilteredElementCollector collector
                       = new FilteredElementCollector(doc)
                         .OfClass(typeof(View))
@@ -62,22 +54,16 @@ namespace BelveTia.Utilities
 
             while (itor.MoveNext())
             {
-                ElementId vsId = itor.Current as ElementId;
+                ElementId vsId = itor.Current;
                 View v = doc.GetElement(vsId) as View;
                 // Only 3D, plan and section views are kept.
                 if (v is not View3D && v is not ViewPlan && v is not ViewSection) continue;
                 allViews.Add(v);
             }
 
-            BrowserOrganization cbo
-              = BrowserOrganization
-                .GetCurrentBrowserOrganizationForSheets(doc);
-
             // sort views by their type name
             IOrderedEnumerable<View> sortedViews = allViews
                 .OrderBy(vs => vs.GetType().Name);
-
-            listofAllViews.AddRange(sortedViews.Select(v => v.GetType().Name));
 
             return sortedViews.ToList();
         }

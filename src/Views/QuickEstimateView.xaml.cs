@@ -55,9 +55,8 @@ namespace BelveTia.Views
             }
 
             // Initialize ViewModel
-            var vmObj = this.DataContext;
             // When DataContext is not a QuickEstimateViewModel, nothing is started.
-            var vm = vmObj as BelveTia.ViewModels.QuickEstimateViewModel;
+            var vm = this.DataContext as BelveTia.ViewModels.QuickEstimateViewModel;
             if (vm != null)
             {
                 // BeginInvoke queues InitializeAndStart on the dispatcher, so Start returns with

@@ -366,9 +366,4 @@ namespace Autodesk.Revit.DB
         public bool MoveNext() => ++_index < _ids.Count;
         public ElementId Current => _ids[_index];
     }
-
-    public class BrowserOrganization
-    {
-        public static BrowserOrganization GetCurrentBrowserOrganizationForSheets(Document document) => new BrowserOrganization();
-    }
 }
