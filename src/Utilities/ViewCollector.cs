@@ -54,8 +54,8 @@ namespace BelveTia.Utilities
 
             while (itor.MoveNext())
             {
-                ElementId vsId = itor.Current;
-                View v = doc.GetElement(vsId) as View;
+                ElementId viewId = itor.Current;
+                View v = doc.GetElement(viewId) as View;
                 // Only 3D, plan and section views are kept.
                 if (v is not View3D && v is not ViewPlan && v is not ViewSection) continue;
                 allViews.Add(v);

@@ -106,7 +106,9 @@ namespace BelveTia.Views
             OnPropertyChanged(nameof(UnitCost));
             OnPropertyChanged(nameof(DisplayLineItemName));
          }
-      }      public bool IsUserAssigned
+      }
+
+      public bool IsUserAssigned
       {
          get => _isUserAssigned;
          set
@@ -205,7 +207,9 @@ namespace BelveTia.Views
             _material = value; 
             OnPropertyChanged(nameof(Material)); 
          }
-      }      public event PropertyChangedEventHandler PropertyChanged;
+      }
+
+      public event PropertyChangedEventHandler PropertyChanged;
       /// <summary>
       /// This is protected so ExpandableSharedParameterItem can raise changes for its own
       /// properties.
@@ -429,7 +433,9 @@ namespace BelveTia.Views
                OnPropertyChanged(nameof(IsDisabled));
             }
          }
-      }      public int CompletionStatus
+      }
+
+      public int CompletionStatus
       {
          get => _completionStatus;
          set
